@@ -1,0 +1,33 @@
+using System;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Configuration;
+using GameNetcodeStuff;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.Audio;
+using UnityEngine.Events;
+using UnityEngine.Networking;
+using UnityEngine.Rendering;
+using UnityEngine.Serialization;
+using Object = UnityEngine.Object;
+namespace MutantEndermanV81
+{
+    /// <summary>
+    /// Holds one value fixed at construction; the get-only property allows no later change.
+    /// </summary>
+    internal sealed class FixedConfigValue<T>
+    {
+        internal T Value { get; }
+
+        /// <summary>
+        /// No null check, so a reference-type T may hold null.
+        /// </summary>
+        internal FixedConfigValue(T value)
+        {
+            Value = value;
+        }
+    }
+}
