@@ -1,5 +1,9 @@
 using System; using System.Collections; using System.Collections.Generic; using System.IO; using UnityEngine; using UnityEngine.Networking;
 namespace MutantEndermanV81 {
+/// <summary>
+/// Sound categories sent as a byte. Roar sounds a scream file and Attack a hit file.
+/// </summary>
+internal enum EndermanCue : byte { Idle, Hit, Scream, Death, Stare, Teleport, Roar=Scream, Attack=Hit }
 internal static class EndermanSounds {
  /// <summary>
  /// Base names of the .ogg files for each cue, 17 in total.

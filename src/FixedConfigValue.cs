@@ -3,15 +3,11 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Audio;
-using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
-using UnityEngine.Serialization;
 using Object = UnityEngine.Object;
 namespace MutantEndermanV81
 {
