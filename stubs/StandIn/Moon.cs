@@ -17,10 +17,12 @@ namespace StandIn
     {
         public static readonly string[] VanillaMoons = { "Experimentation", "Assurance", "Vow", "Offense", "March", "Rend", "Dine", "Titan" };
         public const float FacilityY = -200f, FloorSize = 320f, NodeSpacing = 20f;
+        public const int PlayerSlots = 4;
 
         public readonly string Name;
         public readonly bool IsVanilla;
         public readonly StartOfRound Round;
+        /// <summary>The players who play, from slot 0 (the host's local player) on.</summary>
         public readonly PlayerControllerB[] Players;
         public readonly List<KeyValuePair<EnemyType, int>> InsidePool = new List<KeyValuePair<EnemyType, int>>();
         public readonly List<KeyValuePair<EnemyType, int>> OutsidePool = new List<KeyValuePair<EnemyType, int>>();
@@ -46,19 +48,22 @@ namespace StandIn
             Round.currentLevelID = IsVanilla ? level : VanillaMoons.Length;
             Round.shipHasLanded = true;
             Round.outsideShipSpawnPosition = door.transform;
-            Players = new PlayerControllerB[playerCount];
-            for (int i = 0; i < playerCount; i++)
+            // The game keeps every player slot; the ones nobody plays are not controlled.
+            Round.allPlayerScripts = new PlayerControllerB[Math.Max(PlayerSlots, playerCount)];
+            for (int i = 0; i < Round.allPlayerScripts.Length; i++)
             {
                 var body = new GameObject("Player " + i) { tag = "Player", layer = LayerMask.NameToLayer("Player") };
-                PlayerControllerB player = Players[i] = body.AddComponent<PlayerControllerB>();
+                PlayerControllerB player = Round.allPlayerScripts[i] = body.AddComponent<PlayerControllerB>();
                 player.playerClientId = player.actualClientId = (ulong)i;
+                player.isPlayerControlled = i < playerCount;
                 var camera = new GameObject("Camera");
                 camera.transform.SetParent(body.transform, false);
                 camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
                 player.gameplayCamera = camera.AddComponent<Camera>();
-                PlacePlayer(i, new Vector3(i * 2f, FacilityY, -100f));
+                body.transform.position = new Vector3(i * 2f, FacilityY, -100f);
+                player.isInsideFactory = true;
             }
-            Round.allPlayerScripts = Players;
+            Players = Round.allPlayerScripts.Take(playerCount).ToArray();
             GameNetworkManager.Instance = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             GameNetworkManager.Instance.localPlayerController = playerCount > 0 ? Players[0] : null;
 
