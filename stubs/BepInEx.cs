@@ -44,8 +44,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            var meta = GetType().GetCustomAttribute<BepInPlugin>()
-                ?? throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
+            var meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
@@ -57,66 +56,30 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    /// <summary>A setting's section and key.</summary>
+    internal struct ConfigDefinition
     {
-        public ConfigDefinition(string section, string key)
-        {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
-        }
-
-        public string Section { get; }
-        public string Key { get; }
-
-        public bool Equals(ConfigDefinition other) => other != null && string.Equals(Section, other.Section, StringComparison.Ordinal) && string.Equals(Key, other.Key, StringComparison.Ordinal);
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
-        public override int GetHashCode() => StringComparer.Ordinal.GetHashCode(Section) * 31 + StringComparer.Ordinal.GetHashCode(Key);
-        public override string ToString() => Section + "." + Key;
-    }
-
-    public class ConfigDescription
-    {
-        public ConfigDescription(string description) { Description = description ?? ""; }
-
-        public string Description { get; }
+        internal string Section, Key;
     }
 
     public abstract class ConfigEntryBase
     {
-        internal ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
-        {
-            ConfigFile = file;
-            Definition = definition;
-            SettingType = settingType;
-            DefaultValue = defaultValue;
-            Description = description;
-        }
-
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
-
-        public string GetSerializedValue() => ConfigValue.Write(BoxedValue, SettingType);
-
-        // Sets the value from file text without saving; false (value kept) when it does not parse.
-        internal abstract bool LoadSerialized(string text);
+        internal ConfigFile File;
+        internal ConfigDefinition Definition;
+        internal string Description;
+        internal abstract Type SettingType { get; }
+        internal abstract object Default { get; }
+        internal abstract object Boxed { get; }
+        /// <summary>Sets the value from file text without saving; an unparsable text keeps it.</summary>
+        internal abstract void LoadSerialized(string text);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private T _value;
-
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description)
-        {
-            DefaultValue = defaultValue;
-            _value = defaultValue;
-        }
-
-        public new T DefaultValue { get; }
+        internal T _value, DefaultValue;
+        internal override Type SettingType => typeof(T);
+        internal override object Default => DefaultValue;
+        internal override object Boxed => _value;
 
         public T Value
         {
@@ -125,60 +88,37 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                if (File.SaveOnConfigSet) File.Save();
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
-
-        internal override bool LoadSerialized(string text)
+        internal override void LoadSerialized(string text)
         {
-            if (!ConfigValue.TryParse(text, typeof(T), out object parsed)) return false;
-            _value = (T)parsed;
-            return true;
+            if (ConfigValue.TryParse(text, typeof(T), out object parsed)) _value = (T)parsed;
         }
     }
 
     // Invariant text form of setting values.
     internal static class ConfigValue
     {
-        public static string Write(object value, Type type)
-        {
-            switch (value)
-            {
-                case null: return "";
-                case bool b: return b ? "true" : "false";
-                case float f: return f.ToString(CultureInfo.InvariantCulture);
-                case double d: return d.ToString(CultureInfo.InvariantCulture);
-                case string s: return s;
-                default: return Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
-        }
+        public static string Write(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         public static bool TryParse(string text, Type type, out object result)
         {
             result = null;
-            text = text?.Trim() ?? "";
+            text = text.Trim();
             var inv = CultureInfo.InvariantCulture;
             if (type == typeof(string)) { result = text; return true; }
             if (type == typeof(bool)) { bool ok = bool.TryParse(text, out bool b); result = b; return ok; }
             if (type == typeof(int)) { bool ok = int.TryParse(text, NumberStyles.Integer, inv, out int i); result = i; return ok; }
-            if (type == typeof(float)) { bool ok = float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, inv, out float f); result = f; return ok; }
-            try
-            {
-                result = type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, inv);
-                return true;
-            }
-            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is ArgumentException)
-            {
-                return false;
-            }
+            bool parsed = float.TryParse(text, NumberStyles.Float, inv, out float f);
+            result = f;
+            return parsed;
         }
     }
 
     public class ConfigFile
     {
-        private readonly object _lock = new object();
         private readonly BepInPlugin _owner;
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         // Every key/value last read from the file, bound or not.
@@ -186,7 +126,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
-            ConfigFilePath = configPath ?? throw new ArgumentNullException(nameof(configPath));
+            ConfigFilePath = configPath;
             _owner = ownerMetadata;
             ReadFile();
             if (saveOnInit) Save();
@@ -197,43 +137,27 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var def = new ConfigDefinition(section, key);
-            lock (_lock)
-            {
-                if (_entries.TryGetValue(def, out var existing))
-                {
-                    return existing as ConfigEntry<T>
-                        ?? throw new InvalidOperationException($"{def} is already bound as {existing.SettingType.Name}, not {typeof(T).Name}.");
-                }
-                var entry = new ConfigEntry<T>(this, def, defaultValue, new ConfigDescription(description));
-                if (_read.TryGetValue(def, out string text)) entry.LoadSerialized(text);
-                _entries.Add(def, entry);
-                if (SaveOnConfigSet) Save();
-                return entry;
-            }
+            var def = new ConfigDefinition { Section = section, Key = key };
+            if (_entries.TryGetValue(def, out var existing)) return (ConfigEntry<T>)existing;
+            var entry = new ConfigEntry<T> { File = this, Definition = def, DefaultValue = defaultValue, _value = defaultValue, Description = description };
+            if (_read.TryGetValue(def, out string text)) entry.LoadSerialized(text);
+            _entries.Add(def, entry);
+            if (SaveOnConfigSet) Save();
+            return entry;
         }
 
         // Re-reads the file and applies it to bound entries; keys missing from the file keep their value.
         public void Reload()
         {
-            lock (_lock)
-            {
-                ReadFile();
-                foreach (var entry in _entries.Values)
-                {
-                    if (_read.TryGetValue(entry.Definition, out string text)) entry.LoadSerialized(text);
-                }
-            }
+            ReadFile();
+            foreach (var entry in _entries.Values)
+                if (_read.TryGetValue(entry.Definition, out string text)) entry.LoadSerialized(text);
         }
 
         public void Save()
         {
-            lock (_lock)
-            {
-                string dir = Path.GetDirectoryName(ConfigFilePath);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(ConfigFilePath, Render());
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            File.WriteAllText(ConfigFilePath, Render());
         }
 
         private void ReadFile()
@@ -252,7 +176,7 @@ namespace BepInEx.Configuration
                 }
                 int eq = line.IndexOf('=');
                 if (eq < 0) continue;
-                _read[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+                _read[new ConfigDefinition { Section = section, Key = line.Substring(0, eq).Trim() }] = line.Substring(eq + 1).Trim();
             }
         }
 
@@ -275,14 +199,10 @@ namespace BepInEx.Configuration
                 {
                     if (_entries.TryGetValue(def, out var entry))
                     {
-                        string desc = entry.Description.Description;
-                        if (desc.Length > 0)
-                        {
-                            foreach (string line in desc.Split('\n')) sb.AppendLine("## " + line.TrimEnd('\r'));
-                        }
+                        foreach (string line in entry.Description.Split('\n')) sb.AppendLine("## " + line);
                         sb.AppendLine("# Setting type: " + entry.SettingType.Name);
-                        sb.AppendLine("# Default value: " + ConfigValue.Write(entry.DefaultValue, entry.SettingType));
-                        sb.AppendLine(def.Key + " = " + entry.GetSerializedValue());
+                        sb.AppendLine("# Default value: " + ConfigValue.Write(entry.Default));
+                        sb.AppendLine(def.Key + " = " + ConfigValue.Write(entry.Boxed));
                     }
                     else
                     {
@@ -302,23 +222,17 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        private static readonly object WriteLock = new object();
-
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data)
         {
-            string line = $"[{level,-7}:{SourceName,10}] {data}";
-            lock (WriteLock) Console.Out.WriteLine(line);
+            Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
