@@ -83,9 +83,9 @@ namespace UnityEngine.AI
             // Edge point and the normal pointing from the edge into the rectangle.
             Vector3 e = q, n;
             if (d == left) { e.x = r.minX; n = Vector3.right; }
-            else if (d == right) { e.x = r.maxX; n = Vector3.left; }
+            else if (d == right) { e.x = r.maxX; n = -Vector3.right; }
             else if (d == back) { e.z = r.minZ; n = Vector3.forward; }
-            else { e.z = r.maxZ; n = Vector3.back; }
+            else { e.z = r.maxZ; n = -Vector3.forward; }
             hit = new NavMeshHit { position = e, distance = d, hit = true, normal = n };
             return true;
         }

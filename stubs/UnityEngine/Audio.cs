@@ -39,8 +39,6 @@ namespace UnityEngine
         /// <summary>Writes what would be heard as one console line.</summary>
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
-            if (clip == null) { Debug.LogError("PlayOneShot was called with a null AudioClip."); return; }
-            if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
             Console.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Audio] heard {0} volume {1:0.00} at {2}", clip.name, volume * volumeScale, transform.position));
         }
     }
@@ -52,8 +50,6 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        bool _sent, _disposed;
-
         public UnityWebRequest(string url) { this.url = url; }
         public string url { get; set; }
         public Result result { get; private set; }
@@ -63,19 +59,13 @@ namespace UnityEngine.Networking
         /// <summary>Reads the file:// URL at once; the returned operation is already done.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (_disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
-            if (_sent) throw new InvalidOperationException("UnityWebRequest has already been sent; its method cannot be called again.");
-            _sent = true;
-            byte[] data = null;
-            try
+            string path = new Uri(url).LocalPath;
+            byte[] data = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            if (data == null)
             {
-                var uri = new Uri(url);
-                if (!uri.IsFile) error = "Cannot connect to destination host (" + uri.Scheme + " is not reachable here)";
-                else if (!File.Exists(uri.LocalPath)) error = "Cannot connect to destination host: " + uri.LocalPath + " not found";
-                else data = File.ReadAllBytes(uri.LocalPath);
+                error = "Cannot connect to destination host: " + path + " not found";
+                result = Result.ConnectionError;
             }
-            catch (Exception e) when (e is UriFormatException || e is IOException || e is UnauthorizedAccessException) { error = "Cannot resolve destination host: " + e.Message; }
-            if (data == null) result = Result.ConnectionError;
             else
             {
                 error = downloadHandler?.Receive(data);
@@ -84,11 +74,7 @@ namespace UnityEngine.Networking
             return new UnityWebRequestAsyncOperation(this);
         }
 
-        public void Dispose()
-        {
-            _disposed = true;
-            downloadHandler?.Dispose();
-        }
+        public void Dispose() { }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
@@ -97,23 +83,19 @@ namespace UnityEngine.Networking
         public UnityWebRequest webRequest { get; }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         /// <summary>Takes the downloaded bytes; returns why they could not be processed, or null.</summary>
         internal virtual string Receive(byte[] data) => null;
-        public virtual void Dispose() { }
     }
 
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
-        readonly AudioType type;
-
-        public DownloadHandlerAudioClip(string uri, AudioType audioType) { type = audioType; }
+        public DownloadHandlerAudioClip(string uri, AudioType audioType) { }
         public AudioClip audioClip { get; private set; }
 
         internal override string Receive(byte[] data)
         {
-            if (type != AudioType.OGGVORBIS) return "Audio type " + type + " cannot be decoded here (Ogg Vorbis only)";
             try
             {
                 using var reader = new VorbisReader(new MemoryStream(data), true);
@@ -130,11 +112,7 @@ namespace UnityEngine.Networking
             catch (Exception e) { return "Error decoding audio: " + e.Message; }
         }
 
-        public static AudioClip GetContent(UnityWebRequest www)
-        {
-            if (www?.downloadHandler is DownloadHandlerAudioClip handler) return handler.audioClip;
-            throw new InvalidOperationException("The request has no DownloadHandlerAudioClip.");
-        }
+        public static AudioClip GetContent(UnityWebRequest www) => ((DownloadHandlerAudioClip)www.downloadHandler).audioClip;
     }
 
     public static class UnityWebRequestMultimedia
