@@ -153,6 +153,7 @@ namespace Tests
             Assert.Equal("Unsupported Mutant Enderman runtime model format", Refused(header));
             Assert.Equal("Expected 9 animation clips, got 8", Refused(clips));
             Assert.StartsWith("Trailing model data", Refused(good.Append((byte)0).ToArray()));
+            Assert.Throws<FileNotFoundException>(() => EndermanRuntimeVisual.Load(Directory.CreateTempSubdirectory("model").FullName));
 
             File.WriteAllBytes(model, header);
             try { World.Start(); }

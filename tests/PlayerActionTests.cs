@@ -14,8 +14,10 @@ namespace Tests
         {
             var (moon, enemy) = World.Hunt("[Grab]\nHold Duration = 0.5\n[Teleport]\nCooldown Between Hunts = 0\n");
             PlayerControllerB player = moon.Players[0];
-            Host.Step();
+            Host.Run(0.5f);
             enemy.HitEnemy(1, player);
+            Assert.Contains("heard MutantEnderman_hit", World.Log);
+            Assert.Contains("heard MutantEnderman_scream", World.Log);
             Vector3 at = enemy.transform.position;
             Host.Run(4.4f);
             Assert.True(at == enemy.transform.position);
