@@ -1,4 +1,4 @@
-// Stand-in for Unity's audio (UnityEngine, UnityEngine.Audio) and file loading through UnityWebRequest
+// Stand-in for Unity's audio (UnityEngine) and file loading through UnityWebRequest
 // (UnityEngine.Networking), written from the project's calls. Ogg Vorbis is read with NVorbis; what would be heard is
 // written to the console.
 using System;
