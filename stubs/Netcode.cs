@@ -36,8 +36,6 @@ namespace Unity.Netcode
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         public bool IsServer => true;
-        public bool IsHost => true;
-        public bool IsClient => true;
         public bool IsOwner => true;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;

@@ -45,8 +45,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public bool isPlaying => playing;
-        public int particleCount => count;
 
         ParticleSystem[] Targets(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true) { foreach (ParticleSystem ps in Targets(withChildren)) ps.playing = true; }
@@ -191,19 +189,6 @@ namespace UnityEngine
 
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public Keyframe[] keys { get => (Keyframe[])_keys.Clone(); set => _keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
-
-        /// <summary>Linear between keys (tangents are ignored), held flat outside them; 0 with no keys.</summary>
-        public float Evaluate(float time)
-        {
-            if (_keys.Length == 0) return 0f;
-            if (time <= _keys[0].time) return _keys[0].value;
-            for (int i = 1; i < _keys.Length; i++)
-            {
-                Keyframe a = _keys[i - 1], b = _keys[i];
-                if (time <= b.time) return b.time > a.time ? a.value + (b.value - a.value) * (time - a.time) / (b.time - a.time) : b.value;
-            }
-            return _keys[_keys.Length - 1].value;
-        }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
