@@ -12,8 +12,9 @@ public sealed class EndermanRuntimeAnimator : MonoBehaviour {
   var byName=new Dictionary<string,Transform>(StringComparer.Ordinal);
   // Root is excluded. With duplicate names, the last transform found wins.
   foreach(Transform t in GetComponentsInChildren<Transform>(true)) if(t!=transform)byName[t.name]=t;
-  // Binding stops at the first missing node, and no clip is started.
-  for(int i=0;i<defs.Length;i++) if(!byName.TryGetValue(defs[i].name,out _nodes[i])){Plugin.ModLogger?.LogWarning("Animation node missing: "+defs[i].name);return;}
+  // Binding stops at the first missing node: the nodes stay unbound, the animator is disabled and no
+  // clip is started.
+  for(int i=0;i<defs.Length;i++) if(!byName.TryGetValue(defs[i].name,out _nodes[i])){Plugin.ModLogger?.LogWarning("Animation node missing: "+defs[i].name);_nodes=null;enabled=false;return;}
   Play("Idle");
  }
  void Start() { Bind(); }

@@ -65,6 +65,15 @@ namespace Tests
             Host.Run(0.6f);
             Assert.Equal(0f, body.localPosition.z);
             Assert.True(body.localPosition.y > 0f);
+
+            // A model missing a node is left unposed, not posed through the unbound nodes.
+            GameObject broken = EndermanRuntimeVisual.Create(new GameObject("Broken").transform);
+            broken.GetComponentsInChildren<Transform>().Single(t => t.name == "Body").name = "Gone";
+            Host.Step();
+            broken.GetComponent<EndermanRuntimeAnimator>().Play("Walk");
+            Host.Run(0.1f);
+            Assert.Contains("Animation node missing: Body", World.Log);
+            Assert.DoesNotContain("Exception", World.Log);
         }
     }
 }
