@@ -11,8 +11,8 @@ internal static class EndermanRuntimeVisual {
  internal static ClipData[] Clips { get; private set; }
  internal static NodeData[] Nodes { get { return nodes; } }
  internal static void Load(string directory) {
-  // Repeat calls do nothing once nodes have been published.
-  if(nodes!=null) return;
+  // Repeat calls do nothing once nodes and the material have been published.
+  if(nodes!=null&&sharedMaterial!=null) return;
   string model=Path.Combine(directory,"mutantenderman.model"); string texturePath=Path.Combine(directory,"MutantEnderman_Texture.png");
   if(!File.Exists(model)||!File.Exists(texturePath)) throw new FileNotFoundException("Runtime model/texture missing in "+directory);
   using(BinaryReader r=new BinaryReader(File.OpenRead(model))){
