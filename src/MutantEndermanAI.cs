@@ -470,7 +470,7 @@ namespace MutantEndermanV81
             }
             if (old != _victimIndex) CancelChaseBlinkChain();
             // Only attacker, gaze or anger targets get the provoked speed. Shuffled picks stalk.
-            _isProvoked = priorityAttack || gazeReady || _victimIndex == _angerTargetIndex;
+            _isProvoked = priorityAttack || gazeReady || (_victimIndex >= 0 && _victimIndex == _angerTargetIndex);
 
             if (_victimIndex >= 0)
             {
