@@ -92,7 +92,7 @@ namespace MutantEndermanV81
         /// </summary>
         internal static ManualLogSource ModLogger => Instance != null ? Instance.Logger : null;
 
-        private static bool __nfRpcsInitialized;
+        private static bool _patchedRpcsInitialized;
 
         // Intentionally shares one enemy contingent across the entire lobby:
         // natural spawning cannot create a second live Enderman anywhere while one lives.
@@ -134,11 +134,11 @@ namespace MutantEndermanV81
         /// after a failure. Without FlattenHierarchy, GetMethods returns only the static methods a
         /// type declares itself, so each initializer is found and invoked once.
         /// </summary>
-        private static void __NF_InitializePatchedRpcs()
+        private static void InitializePatchedRpcs()
         {
-            if (__nfRpcsInitialized)
+            if (_patchedRpcsInitialized)
                 return;
-            __nfRpcsInitialized = true;
+            _patchedRpcsInitialized = true;
             int invoked = 0;
             foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
             {
@@ -166,7 +166,7 @@ namespace MutantEndermanV81
         private void Awake()
         {
             // Must stay first: the initializers run before anything else in the plugin is set up.
-            __NF_InitializePatchedRpcs();
+            InitializePatchedRpcs();
 
             Instance = this;
             // Runs before any Bind, so the file is edited as the previous session left it and
