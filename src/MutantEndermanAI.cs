@@ -76,7 +76,6 @@ namespace MutantEndermanV81
         private float _localGrabStartTime;
         private float _nextIdleSoundTime;
         private float _nextStareSoundTime;
-        private bool _deathSoundEmitted;
         private bool _deathVisualEmitted;
         private bool _deathRpcSent;
         private bool _pendingPostCaptureEscape;
@@ -1535,7 +1534,6 @@ namespace MutantEndermanV81
                 if (IsServer && !_deathRpcSent)
                 {
                     _deathRpcSent = true;
-                    _deathSoundEmitted = true;
                     EmitDeathClientRpc(transform.position, transform.rotation);
                     Plugin.DebugLog("Lethal hit: Death RPC dispatched once.");
                 }
