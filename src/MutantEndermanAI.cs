@@ -758,7 +758,7 @@ namespace MutantEndermanV81
             _counterHitsDone = 0;
             // First strike after 0.25 s, second 0.7 s later.
             _nextCounterHitTime = Time.time + 0.25f;
-            Plugin.DebugLog("Grab of player=" + grabbedIndex + " cancelled by attacker=" + attackerIndex + ". Two 35-damage counterstrikes queued.");
+            Plugin.DebugLog("Grab of player=" + grabbedIndex + " cancelled by attacker=" + attackerIndex + ". Two " + Mathf.Clamp(Plugin.CounterAttackDamage.Value, 0, 999) + "-damage counterstrikes queued.");
         }
 
         private void UpdateCounterattack()
