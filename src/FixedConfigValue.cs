@@ -1,14 +1,3 @@
-using System;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
-using GameNetcodeStuff;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using Object = UnityEngine.Object;
 namespace MutantEndermanV81
 {
     /// <summary>

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Text; using UnityEngine;
+using System; using System.IO; using UnityEngine;
 namespace MutantEndermanV81 {
 /// <summary>
 /// Model, meshes, material and clips load once and are shared by every spawned enemy.

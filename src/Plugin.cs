@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 
