@@ -119,7 +119,7 @@ internal static class EndermanTeleportParticles
                     source = best;
                     if (!_hasLoggedSource)
                     {
-                        Plugin.ModLogger?.LogInfo($"Teleport particles: using a PURPLE CLONE of Bracken particle emitter '{best!.gameObject.name}'.");
+                        Plugin.ModLogger?.LogInfo($"Teleport particles: using a PURPLE CLONE of Bracken particle emitter '{best.gameObject.name}'.");
                         _hasLoggedSource = true;
                     }
                     return true;

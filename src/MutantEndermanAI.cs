@@ -1039,7 +1039,7 @@ namespace MutantEndermanV81
             for (int attempt = 0; attempt < 56; attempt++)
             {
                 float angle = (float)(_random.NextDouble() * Math.PI * 2.0);
-                float candidateDistance = ring + (((float)_random.NextDouble()) - 0.5f) * 1.4f;
+                float candidateDistance = ring + ((float)_random.NextDouble() - 0.5f) * 1.4f;
                 Vector3 raw = target.transform.position + new Vector3(Mathf.Cos(angle) * candidateDistance, 0f, Mathf.Sin(angle) * candidateDistance);
                 NavMeshHit hit;
                 if (!NavMesh.SamplePosition(raw, out hit, 1.25f, agent.areaMask)) continue;
@@ -1052,9 +1052,8 @@ namespace MutantEndermanV81
                 // approach blink always relocates it noticeably.
                 if (Vector3.Distance(hit.position, transform.position) < 8f) continue;
                 if (!IsSafeFloorPosition(hit.position, true)) continue;
-                int exempt = _victimIndex;
                 float nearest;
-                if (!IsFarFromPlayers(hit.position, exempt, 4.5f, out nearest)) continue;
+                if (!IsFarFromPlayers(hit.position, _victimIndex, 4.5f, out nearest)) continue;
                 float score = -Mathf.Abs(distance - ring);
                 if (score > bestScore) { destination = hit.position + Vector3.up * 0.08f; bestScore = score; found = true; }
             }

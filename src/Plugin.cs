@@ -337,7 +337,7 @@ namespace MutantEndermanV81
             // stays unregistered while the plugin itself stays loaded.
             try
             {
-                EndermanRuntimeVisual.Load(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                EndermanRuntimeVisual.Load(modDir);
                 var rules = MoonRuleParser.Parse(MoonRules.Value, Logger);
                 // The prefab and enemy type are built only when at least one pool is enabled with
                 // a weight above 0. Otherwise this type does not exist.
@@ -425,7 +425,7 @@ namespace MutantEndermanV81
                 // An existing backup is never overwritten, so it keeps the first pre-migration
                 // copy.
                 if (!File.Exists(backup)) File.Copy(path, backup);
-                File.WriteAllLines(path, output.ToArray());
+                File.WriteAllLines(path, output);
                 // Reloads so the in-memory config matches the rewritten file before the settings
                 // are bound.
                 Config.Reload();
